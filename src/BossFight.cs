@@ -225,9 +225,10 @@ namespace HatKidSoulbound
         {
             if (!mutedGameMusic) return;
             mutedGameMusic = false;
+            // The RTPC runs from 0 to 100, while gameMusicVolume is a fraction; the level last asked
+            // for during the mute is the one given back.
+            SetMusicRtpc(gameMusicVolume * dim * 100f);
             dim = 1f;
-            // The RTPC runs from 0 to 100, while gameMusicVolume is a fraction.
-            SetMusicRtpc(gameMusicVolume * 100f);
         }
 
         private static void SetMusicRtpc(float value)
@@ -255,8 +256,9 @@ namespace HatKidSoulbound
             if (Mathf.Abs(asked - dim) > 0.01f)
                 HatKidSoulboundPlugin.Log.LogInfo($"Music: another mod set the game's music to {in_value:0}; kept muted, song at {asked:0%}");
             dim = asked;
-            // The game's music stays at zero whatever the caller sent.
-            in_value = 0f;
+            // The game's music stays at zero whatever the caller sent; Harmony writes __args back
+            // over in_value, so both are set.
+            __args[1] = in_value = 0f;
         }
 
         private static uint musicRtpcId;
