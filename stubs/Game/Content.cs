@@ -15,6 +15,7 @@ public static class Content
 {
     public const string Stage = "champrush";
     public const string OtherStage = "blackbeach";
+    public const string SharedImpact = "RoR2/Base/Common/VFX/OmniImpactVFX.prefab";
     public const string Revivable = "RoR2/DLC4/champrush/UnlockableAcolyteInteractable.prefab";
     public const string ScreamKey = "0f1e2d3c4b5a69788796a5b4c3d2e1f0";
     public const string UrchinGhostKey = "1a2b3c4d5e6f708192a3b4c5d6e7f809";
@@ -179,8 +180,9 @@ public static class Content
             new SerializedField { fieldName = "screamEffectKey", fieldValue = new SerializedValue { stringValue = ScreamKey } },
         };
         Addressables.Register("RoR2/DLC4/ReaperBoss/EntityStates.ReaperBoss.SlashAttack.asset", config);
+        Addressables.Register(SharedImpact, Effect("OmniImpactVFX", Green));
         Addressables.Register("RoR2/Junk_DLC4/WightProjectile/WightProjectileReaper.prefab",
-            Projectile("WightProjectileReaper", Ghost("WightProjectileGhost"), null, Effect("OmniImpactVFX", Green)));
+            Projectile("WightProjectileReaper", Ghost("WightProjectileGhost"), null, Addressables.LoadAssetAsync<GameObject>(SharedImpact).WaitForCompletion()));
         Addressables.Register("RoR2/Base/ElitePoison/PoisonStakeProjectile.prefab",
             Projectile("PoisonStakeProjectile", Ghost("PoisonStakeGhost"), null, Effect("PoisonStakeImpact", Green)));
         Addressables.Register(UrchinGhostKey, Ghost("UrchinSeekingGhost"));
@@ -244,8 +246,8 @@ public static class Content
         var vfx = new GameObject("HOLDER: VFX").transform;
         Sparks("ChamprushOrb", vfx, false, Green);
         Renderer<MeshRenderer>(Make("CR_Ritual", vfx, false), Fx("matRitual", Green));
-        Renderer<MeshRenderer>(Make("RUSH_LavaStreamA (1)", vfx, false), Standard("matLavaPit", Green)).transform.localPosition = new Vector3(10, -60, 3);
-        Renderer<MeshRenderer>(Make("RUSH_LavaStreamA (2)", vfx, false), Standard("matLavaFar", Green)).transform.localPosition = new Vector3(200, 0, 0);
+        Renderer<MeshRenderer>(Make("RUSH_LavaStreamA (1)", vfx, false), Standard("matLavaPit", Red)).transform.localPosition = new Vector3(10, -60, 3);
+        Renderer<MeshRenderer>(Make("RUSH_LavaStreamA (2)", vfx, false), Standard("matLavaFar", Red)).transform.localPosition = new Vector3(200, 0, 0);
         Renderer<MeshRenderer>(Make("CloudPortalVortex", vfx, false), Fx("matVortex", Green));
         Renderer<MeshRenderer>(Make("EnvChamprushPitFogVFX", Make("Disabled on switch", vfx, false).transform, false), Fx("matPitFog", Green));
         Renderer<MeshRenderer>(new GameObject("HOLDER: Cloud Floor"), Fx("matCloudFloor", Green));

@@ -23,13 +23,25 @@ public static class Loader
 
     public static void Start(IEnumerable<Assembly> plugins)
     {
+        Begin();
+        LoadPlugins(plugins);
+        Finish();
+    }
+
+    /// <summary>The game starts with its content, and the other mods are loaded.</summary>
+    public static void Begin()
+    {
         // A new start in the same process: whatever an earlier start made or patched goes.
         Host.Reset();
         new Harmony("stand-in loader").UnpatchAll();
         Content.Load();
         foreach (var (guid, name) in Mods)
             Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, "1.0.0") };
+    }
 
+    /// <summary>Each [BepInPlugin] class whose hard dependencies are loaded is added to a new object.</summary>
+    public static void LoadPlugins(IEnumerable<Assembly> plugins)
+    {
         foreach (var type in plugins.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin))))
         {
             var meta = type.GetCustomAttribute<BepInPlugin>();
@@ -48,7 +60,11 @@ public static class Loader
             UnityEngine.Object.DontDestroyOnLoad(go);
             info.Instance = (BaseUnityPlugin)go.AddComponent(type);
         }
+    }
 
+    /// <summary>The game finishes loading: its catalogs are filled, then onLoad is raised.</summary>
+    public static void Finish()
+    {
         Content.Catalogs();
         RoR2Application.onLoad?.Invoke();
     }

@@ -43,6 +43,7 @@ public sealed class Session
     public const float FrameTime = 1f / 30f;
     readonly bool realTime;
     readonly Dictionary<string, GameObject> spawned = new();
+    public IReadOnlyDictionary<string, GameObject> Spawned => spawned;
     int count;
 
     public Session(bool realTime) => this.realTime = realTime;
