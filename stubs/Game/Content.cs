@@ -14,7 +14,6 @@ namespace Game;
 public static class Content
 {
     public const string Stage = "champrush";
-    public const string OtherStage = "blackbeach";
     public const string SharedImpact = "RoR2/Base/Common/VFX/OmniImpactVFX.prefab";
     public const string Revivable = "RoR2/DLC4/champrush/UnlockableAcolyteInteractable.prefab";
     public const string ScreamKey = "0f1e2d3c4b5a69788796a5b4c3d2e1f0";

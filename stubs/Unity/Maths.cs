@@ -20,7 +20,6 @@ public struct Color
     public static bool operator !=(Color x, Color y) => !(x == y);
     public override bool Equals(object o) => o is Color c && this == c;
     public override int GetHashCode() => (r, g, b, a).GetHashCode();
-    public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
 
     public static void RGBToHSV(Color c, out float H, out float S, out float V)
     {
@@ -77,7 +76,6 @@ public struct Vector3
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 operator *(Vector3 v, float f) => new(v.x * f, v.y * f, v.z * f);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-    public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
 }
 
 public struct Bounds

@@ -18,7 +18,6 @@ public class Object
 
     public virtual string name { get => objectName; set => objectName = value; }
     public int GetInstanceID() => id;
-    public override string ToString() => name;
 
     // A destroyed object equals null and converts to false, as in Unity.
     public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -238,8 +237,6 @@ public class Transform : Component, IEnumerable
     }
 
     public Transform root => parent ? parent.root : this;
-    public int childCount => children.Count;
-    public Transform GetChild(int i) => children[i];
     public Vector3 position => parent ? parent.position + localPosition : localPosition;
     public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 

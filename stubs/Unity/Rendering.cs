@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Float, Texture }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
@@ -177,7 +177,7 @@ namespace UnityEngine
         public Gradient colorGradient = new();
     }
 
-    public enum MeshTopology { Triangles, Quads, Lines, LineStrip, Points }
+    public enum MeshTopology { Triangles }
 
     public struct BoneWeight
     {
@@ -206,8 +206,6 @@ namespace UnityEngine
             indices = (int[])values.Clone();
         }
 
-        public int[] GetIndices(int submesh) => (int[])indices.Clone();
-
         // Tangents and bounds serve drawing only, which the stand-in doesn't do.
         public void RecalculateTangents() { }
         public void RecalculateBounds() { }
@@ -218,7 +216,7 @@ namespace UnityEngine
         public Color color = Color.white;
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1 }
 
     public class Camera : Behaviour
     {
@@ -262,7 +260,7 @@ namespace UnityEngine
         public static Material skybox { get; set; }
     }
 
-    public enum GradientMode { Blend, Fixed }
+    public enum GradientMode { Blend }
 
     [Serializable]
     public struct GradientColorKey

@@ -6,17 +6,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum TextureDimension { Tex2D = 2, Cube = 4 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1, Trilinear }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
+    public enum CubemapFace { PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
 
     public class Texture : Object
     {
