@@ -211,7 +211,18 @@ public class Behaviour : Component
         catch (TargetInvocationException e) { Host.Report(e.InnerException); }
     }
 
-    internal int Order => GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+    private static readonly Dictionary<Type, int> orders = new();
+
+    /// <summary>The class's [DefaultExecutionOrder], read once per class.</summary>
+    internal int Order
+    {
+        get
+        {
+            if (!orders.TryGetValue(GetType(), out var order))
+                orders[GetType()] = order = GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
+    }
 }
 
 public class MonoBehaviour : Behaviour { }
