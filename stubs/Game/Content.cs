@@ -169,7 +169,11 @@ public static class Content
         Addressables.Register(Revivable, revivable);
 
         Addressables.Register("RoR2/DLC4/ReaperBoss/ReaperBossSpawnEffect.prefab", Effect("ReaperBossSpawnEffect", Green));
-        Addressables.Register("RoR2/DLC4/MalachiteSpikeEffect.prefab", Effect("MalachiteSpikeEffect", Green));
+        // The fight's effects and projectiles outside the boss folder: an effect each.
+        foreach (var key in new[] { "champrush/ReaperRevivalFX", "champrush/ChampRushReaperSpawnVFX", "MalachiteSpikeEffect", "MalachiteSpikeGroundEffect",
+                     "MalachiteSpikeGrower", "MalachiteSpikeGrowerProjectileInitialGhost", "MalachiteSpikePredictionEffect",
+                     "ReaperBossAssailSlashMalachiteProjectile", "ReaperBossAssailSlashMalachiteProjectileRightVariant" })
+            Addressables.Register("RoR2/DLC4/" + key + ".prefab", Effect(key.Split('/').Last(), Green));
         Addressables.Register("RoR2/DLC4/ReaperBoss/ReaperBossSoulBody.prefab", Body("ReaperBossSoulBody", new[] { "Soul_Body" }, true));
         Addressables.Register(ScreamKey, Effect("ReaperScreamEffect", Green));
         var config = new EntityStateConfiguration { name = "EntityStates.ReaperBoss.SlashAttack" };
@@ -250,6 +254,18 @@ public static class Content
         Renderer<MeshRenderer>(Make("CloudPortalVortex", vfx, false), Fx("matVortex", Green));
         Renderer<MeshRenderer>(Make("EnvChamprushPitFogVFX", Make("Disabled on switch", vfx, false).transform, false), Fx("matPitFog", Green));
         Renderer<MeshRenderer>(new GameObject("HOLDER: Cloud Floor"), Fx("matCloudFloor", Green));
+        // The stage's other holders: one green renderer each at its path, a name ending in '*' numbered.
+        var holders = new Dictionary<string, Transform> { [vfx.name] = vfx };
+        foreach (var path in new[] { "Holder: Quadrant System", "HOLDER: VFX/ReaperBossReviveVFX", "HOLDER: VFX/FirePit VFX", "HOLDER: VFX/RUSH_LavaPlane",
+                     "HOLDER: Column Base", "HOLDER: Column Left", "HOLDER: Column Right", "HOLDER: Terrain/HOLDER_ Sky Crystals",
+                     "HOLDER: VFX/mdlRush_VFXCylinder*", "HOLDER: VFX/Disabled on switch/EnvRushFogVFX*",
+                     "HOLDER: VFX/Disabled on switch/EnvSad1FogVFX*", "HOLDER: Weather", "HOLDER: VFX/mdlLavaLake*" })
+        {
+            var parts = path.Replace("*", " (1)").Split('/');
+            if (!holders.TryGetValue(parts[0], out var at)) holders[parts[0]] = at = new GameObject(parts[0]).transform;
+            foreach (var part in parts.Skip(1)) at = at.Find(part) ?? Make(part, at, false).transform;
+            Renderer<MeshRenderer>(at.gameObject, Standard("mat" + at.name, Green));
+        }
         var lights = new GameObject("HOLDER: Lights").transform;
         Lamp("Point Light (3)", lights, false, Green);
         Lamp("Point Light (7)", lights, false, Green);

@@ -1,13 +1,14 @@
 /* Stand-in for the Windows sound device: winmm.dll's waveOut calls, for Linux.
  * Each opened device plays its written buffers in real time, at the format's byte rate, on a thread
  * of its own, then sets WHDR_DONE in the buffer's header. What it plays goes into a WAV file per
- * device in the folder that the WAVEOUT_CAPTURE environment variable names; without it the sound
- * goes nowhere. Callbacks and events are not raised: the callers poll the done flag. */
+ * device in the folder that the WAVEOUT_CAPTURE environment variable names (made if it is missing);
+ * without it the sound goes nowhere. Callbacks and events are not raised: the callers poll the done flag. */
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -119,6 +120,7 @@ int waveOutOpen(Device **handle, int deviceId, const WAVEFORMATEX *format, void 
     const char *folder = getenv("WAVEOUT_CAPTURE");
     if (folder && *folder) {
         char path[4096];
+        mkdir(folder, 0777);
         snprintf(path, sizeof path, "%s/waveout-%d-%03d.wav", folder, (int)getpid(), __atomic_add_fetch(&opened, 1, __ATOMIC_SEQ_CST));
         if (!(d->file = fopen(path, "wb"))) { free(d); return MMSYSERR_ERROR; }
         write_header(d);
