@@ -166,7 +166,8 @@ internal static class MusicPlayer
 
         try
         {
-            while (!quit)
+            // A thread that Stop has let go ends here too, even when a later Start has cleared quit.
+            while (!quit && thread == Thread.CurrentThread)
             {
                 // Wakes when the device signals a finished buffer, or every 20 ms at most.
                 done.WaitOne(20);

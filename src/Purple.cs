@@ -74,9 +74,15 @@ internal static class Purple
         return s > 0.25f && v > 0.03f && Mathf.Abs(h - TargetHue) > 0.002f;
     }
 
+    /// <summary>
+    /// Counts the colours Shift has moved, so Particles can tell whether it changed anything.
+    /// </summary>
+    private static int shifts;
+
     public static Color Shift(Color c)
     {
         if (!IsColoured(c)) return c;
+        shifts++;
         Color.RGBToHSV(c, out _, out var s, out var v);
         // The HDR flag stops the result being clamped to 0..1, so emission colours brighter than 1
         // keep their intensity after the hue change.
@@ -233,11 +239,11 @@ internal static class Purple
     {
         var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32,
             RenderTextureReadWrite.sRGB);
+        // The previously active render target is saved before the blit binds rt, and restored, so
+        // whatever was bound before this call is still bound after it.
+        var previous = RenderTexture.active;
         Graphics.Blit(t, rt);
 
-        // The previously active render target is restored, so whatever was bound before this call
-        // is still bound after it.
-        var previous = RenderTexture.active;
         RenderTexture.active = rt;
         var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
         tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
@@ -497,7 +503,7 @@ internal static class Purple
 
         if (r is ParticleSystemRenderer pr && pr.trailMaterial)
         {
-            var copy = Material(pr.trailMaterial);
+            var copy = Material(pr.trailMaterial, glowOnly);
             if (copy != pr.trailMaterial)
             {
                 pr.trailMaterial = copy;
@@ -569,6 +575,7 @@ internal static class Purple
 
     public static bool Particles(ParticleSystem ps)
     {
+        var before = shifts;
         var main = ps.main;
         // Assigned unconditionally. Shift hands back the same colours when nothing in them is
         // coloured.
@@ -590,7 +597,7 @@ internal static class Purple
         // The colour modules only apply to particles emitted after they are set, so the
         // particles that already exist are recoloured as well.
         Live(ps, Shift);
-        return true;
+        return shifts != before;
     }
 
     private static void Live(ParticleSystem ps, Func<Color, Color> recolour)

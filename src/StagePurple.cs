@@ -100,7 +100,7 @@ namespace HatKidSoulbound
 			var lightsHolder = sceneRoots.FirstOrDefault(r => r.name == "HOLDER: Lights");
 			if (lightsHolder)
 				foreach (var light in lightsHolder.GetComponentsInChildren<Light>(true))
-					if (Lights.Contains(light.name)) patch.lights.Add(light);
+					if (Lights.Contains(light.name) && patch.done.Add(light.GetInstanceID())) patch.lights.Add(light);
 
 			// Scan must run before WholeStage. The shared done set lets the first pass claim a
 			// renderer, so holder renderers keep their own treatment and aren't handled again.

@@ -123,7 +123,12 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => dest.Face(0) = source.Sample(0, dest.width, dest.height);
+        /// <summary>Draws the source into dest, which is left as the active render texture, as the engine does.</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            dest.Face(0) = source.Sample(0, dest.width, dest.height);
+            RenderTexture.active = dest;
+        }
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
         {

@@ -63,8 +63,11 @@ public class RuleTests
             return t;
         }
 
+        // The caller's render target is bound again after the read.
+        var bound = RenderTexture.active = new RenderTexture(4, 4, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
         var few = Dotted(20);
         Assert.Same(few, Purple.Texture(few));
+        Assert.Same(bound, RenderTexture.active);
         var copy = (Texture2D)Purple.Texture(Dotted(21));
         Assert.Equal("dots21_Purple", copy.name);
         Assert.True(Play.IsPurple(copy.GetPixels32()[0]));
