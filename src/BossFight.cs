@@ -109,7 +109,7 @@ namespace HatKidSoulbound
 
             // The voice plays only for the main body, and never for the other boss bodies.
             if (body.name.StartsWith("ReaperBossBody") && HatKidSoulboundPlugin.SnatcherVoice)
-                Voice.Play(spawnVoice, HatKidSoulboundPlugin.FoolVolume * 1.035f);
+                Voice.Play(spawnVoice, HatKidSoulboundPlugin.FoolVolume * BossRuntime.VoiceGain);
         }
 
         private static void Title(CharacterBody body)

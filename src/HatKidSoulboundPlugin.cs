@@ -17,7 +17,7 @@ namespace HatKidSoulbound;
 [BepInDependency("com.bepis.r2api.prefab", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("com.bepis.r2api.language", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("com.bepis.r2api.content_management", BepInDependency.DependencyFlags.HardDependency)]
-[BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ModSettings.RiskOfOptionsGUID, BepInDependency.DependencyFlags.SoftDependency)]
 public class HatKidSoulboundPlugin : BaseUnityPlugin
 {
     public const string PluginGUID = "com.example.hatkidsoulbound";
@@ -76,7 +76,7 @@ public class HatKidSoulboundPlugin : BaseUnityPlugin
 
         // The settings page is only added when RiskOfOptions is loaded; a failure there leaves the
         // config working.
-        if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+        if (Chainloader.PluginInfos.ContainsKey(ModSettings.RiskOfOptionsGUID))
         {
             try { ModSettings.Register(); }
             catch (Exception e) { Logger.LogWarning($"Couldn't add the mod settings page: {e.Message}"); }
