@@ -109,7 +109,7 @@ namespace HatKidSoulbound
 
             // The voice plays only for the main body, and never for the other boss bodies.
             if (body.name.StartsWith("ReaperBossBody") && HatKidSoulboundPlugin.SnatcherVoice)
-                Voice.Play(spawnVoice, HatKidSoulboundPlugin.FoolVolume * BossRuntime.VoiceGain);
+                Voice.Play(spawnVoice, HatKidSoulboundPlugin.VoiceVolume * BossRuntime.VoiceGain);
         }
 
         private static void Title(CharacterBody body)

@@ -111,7 +111,7 @@ internal static class BossRuntime
         foolAt = -1f;
 
         HatKidSoulboundPlugin.Log.LogInfo("Phase 2: FOOOOOOOOL instead of the scream");
-        Voice.Play(foolVoice, HatKidSoulboundPlugin.FoolVolume * VoiceGain);
+        Voice.Play(foolVoice, HatKidSoulboundPlugin.VoiceVolume * VoiceGain);
     }
 
     internal static bool InSoulbound

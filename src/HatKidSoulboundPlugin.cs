@@ -47,7 +47,7 @@ public class HatKidSoulboundPlugin : BaseUnityPlugin
     internal static bool ReplaceBossTitle => replaceBossTitle.Value;
     internal static bool SnatcherVoice => snatcherVoice.Value;
     internal static float MusicVolume => musicVolume.Value;
-    internal static float FoolVolume => voiceVolume.Value;
+    internal static float VoiceVolume => voiceVolume.Value;
 
     // Read once at start; changing it needs a restart.
     internal static bool RecolouredEffects { get; private set; }

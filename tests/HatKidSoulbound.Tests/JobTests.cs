@@ -29,7 +29,7 @@ public class JobTests
         using var play = new Play("[General]\nReplace music = false\nRecoloured effects = false\n\n[Audio]\nVoice volume = 7\n");
         Assert.False(HatKidSoulboundPlugin.ReplaceMusic);
         Assert.True(HatKidSoulboundPlugin.ReplaceBossTitle);
-        Assert.Equal(1f, HatKidSoulboundPlugin.FoolVolume);
+        Assert.Equal(1f, HatKidSoulboundPlugin.VoiceVolume);
         // Recoloured effects is read once: off at start, the effects stay green whatever is set later.
         HatKidSoulboundPlugin.recolouredEffects.Value = true;
         Assert.False(HatKidSoulboundPlugin.RecolouredEffects);
@@ -53,7 +53,7 @@ public class JobTests
             c => Assert.Equal((0f, 1f, "{0:0%}"), (c.min, c.max, c.formatString)));
         play.Run("option Voice volume 0.25", "option Replace music false");
         Assert.Equal("25%", options[4].Shown);
-        Assert.Equal(0.25f, HatKidSoulboundPlugin.FoolVolume);
+        Assert.Equal(0.25f, HatKidSoulboundPlugin.VoiceVolume);
         Assert.False(HatKidSoulboundPlugin.ReplaceMusic);
     }
 
