@@ -116,11 +116,10 @@ namespace HatKidSoulbound
 
                 foreach (var field in config.serializedFieldsCollection.serializedFields)
                 {
-                    var f = field;
-                    var asset = f.fieldValue.objectValue as GameObject;
+                    var asset = field.fieldValue.objectValue as GameObject;
                     if (asset != null) Add(effects, asset);
-                    else if (f.fieldValue.stringValue != null && Guid.IsMatch(f.fieldValue.stringValue))
-                        Add(effects, TryLoad(f.fieldValue.stringValue));
+                    else if (field.fieldValue.stringValue != null && Guid.IsMatch(field.fieldValue.stringValue))
+                        Add(effects, TryLoad(field.fieldValue.stringValue));
                 }
             }
 

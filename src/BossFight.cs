@@ -188,8 +188,7 @@ namespace HatKidSoulbound
                                    $"dimmed {dim:0.00})");
             }
 
-            float fadeOut = ending ? BossFadeOut : SongFadeOut;
-            MusicPlayer.FadeOutSeconds = fadeOut;
+            MusicPlayer.FadeOutSeconds = ending ? BossFadeOut : SongFadeOut;
             MusicPlayer.WantedTrack = track;
             MusicPlayer.Wanted = wanted;
             MusicPlayer.Paused = PauseManager.isPaused;

@@ -131,7 +131,7 @@ internal static class BossRuntime
     {
         var body = owner ? owner.GetComponent<CharacterBody>() : null;
         // Urchin turrets tagged as his minions count as the boss's side too.
-        return body && (IsBoss(body) || (bool)body.GetComponent<PurpleMinion>());
+        return body && (IsBoss(body) || body.GetComponent<PurpleMinion>());
     }
 
     // Urchin turrets made in the Soulbound Threshold while the boss is alive are

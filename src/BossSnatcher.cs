@@ -70,7 +70,7 @@ public class BossSnatcher : MonoBehaviour
                     infos[i].defaultMaterial = snatcherMaterial;
                     body.sharedMaterial = snatcherMaterial;
                 }
-                else if (HatKidSoulboundPlugin.RecolouredEffects && r && r != (Renderer)body
+                else if (HatKidSoulboundPlugin.RecolouredEffects && r && r != body
                          && r is not SkinnedMeshRenderer && infos[i].defaultMaterial)
                     infos[i].defaultMaterial = Purple.Material(infos[i].defaultMaterial, false);
             }
