@@ -199,12 +199,12 @@ namespace HatKidSoulbound
                 sharedProjectileNames.Add(go.name);
                 foreach (var c in EffectFields(go).ToList())
                 {
-                    var go2 = c.Item3;
+                    var referenced = c.Item3;
                     // Same filter as above: nested projectiles and bodies are not copied.
-                    if (go2.GetComponent<ProjectileController>() || go2.GetComponent<CharacterBody>()) continue;
+                    if (referenced.GetComponent<ProjectileController>() || referenced.GetComponent<CharacterBody>()) continue;
                     // Only the copies are made here; the fields keep their originals until
                     // BeforeStart swaps them for each spawn.
-                    Copy(go2);
+                    Copy(referenced);
                 }
                 var ghost = Ghost(pc);
                 if (ghost) Copy(ghost);

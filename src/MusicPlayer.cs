@@ -171,16 +171,16 @@ internal static class MusicPlayer
             {
                 // Wakes when the device signals a finished buffer, or every 20 ms at most.
                 done.WaitOne(20);
-                var mode = Wanted ? tracks[Math.Max(0, Math.Min(tracks.Length - 1, WantedTrack))] : null;
+                var track = Wanted ? tracks[Math.Max(0, Math.Min(tracks.Length - 1, WantedTrack))] : null;
                 // While the device is open, a change of track counts as not wanted. The current
                 // track fades out, the device closes, and the next loop opens it with the new
                 // track.
-                bool wanted = mode != null && (handle == IntPtr.Zero || mode == armed);
+                bool wanted = track != null && (handle == IntPtr.Zero || track == armed);
 
                 if (handle == IntPtr.Zero)
                 {
                     if (!wanted) { Playing = false; continue; }
-                    armed = mode;
+                    armed = track;
                     var fmt = new WaveFormat
                     {
                         wFormatTag = 1, nChannels = 2, nSamplesPerSec = rate,
@@ -229,11 +229,11 @@ internal static class MusicPlayer
                     // Once faded out, finished buffers are no longer refilled.
                     if (!wanted && fade <= 0f) continue;
 
-                    float Step = BufferFrames / (float)rate;
+                    float bufferSeconds = BufferFrames / (float)rate;
                     // Each buffer advances the fade by 0.05 s, so a 0.5 s fade-in takes 10 buffers
                     // and a 3 s fade-out takes 60. The 0.01 floor avoids division by zero.
-                    fade = wanted ? Math.Min(1f, fade + Step / Math.Max(0.01f, FadeInSeconds))
-                                  : Math.Max(0f, fade - Step / Math.Max(0.01f, FadeOutSeconds));
+                    fade = wanted ? Math.Min(1f, fade + bufferSeconds / Math.Max(0.01f, FadeInSeconds))
+                                  : Math.Max(0f, fade - bufferSeconds / Math.Max(0.01f, FadeOutSeconds));
                     // Squaring the fade makes the volume change less abruptly at low levels.
                     float vol = Volume * fade * fade;
 

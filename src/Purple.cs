@@ -142,9 +142,9 @@ internal static class Purple
                 return new ParticleSystem.MinMaxGradient(Shift(m.gradientMin), Shift(m.gradientMax));
             case ParticleSystemGradientMode.RandomColor:
                 // The constructor sets Gradient mode, so RandomColor is restored afterwards.
-                var out2 = new ParticleSystem.MinMaxGradient(Shift(m.gradient));
-                out2.mode = ParticleSystemGradientMode.RandomColor;
-                return out2;
+                var randomColor = new ParticleSystem.MinMaxGradient(Shift(m.gradient));
+                randomColor.mode = ParticleSystemGradientMode.RandomColor;
+                return randomColor;
             default:
                 return m;
         }
@@ -294,8 +294,8 @@ internal static class Purple
                         var t = m.GetTexture(name);
                         // A null texture comes back as null and is excluded by the pattern. An
                         // unchanged texture compares equal to itself and is skipped.
-                        if (Texture(t) is { } done2 && done2 != t)
-                            (result ??= new Material(m) { name = m.name + "_Purple" }).SetTexture(name, done2);
+                        if (Texture(t) is { } purple && purple != t)
+                            (result ??= new Material(m) { name = m.name + "_Purple" }).SetTexture(name, purple);
                     }
 
                     break;
@@ -346,9 +346,9 @@ internal static class Purple
             case ParticleSystemGradientMode.TwoGradients:
                 return new ParticleSystem.MinMaxGradient(Sky(m.gradientMin), Sky(m.gradientMax));
             case ParticleSystemGradientMode.RandomColor:
-                var o = new ParticleSystem.MinMaxGradient(Sky(m.gradient));
-                o.mode = ParticleSystemGradientMode.RandomColor;
-                return o;
+                var randomColor = new ParticleSystem.MinMaxGradient(Sky(m.gradient));
+                randomColor.mode = ParticleSystemGradientMode.RandomColor;
+                return randomColor;
             default:
                 return m;
         }
@@ -360,7 +360,7 @@ internal static class Purple
             return t;
         if (skyTextures.TryGetValue(t, out var done)) return done;
 
-        Texture make = t;
+        Texture result = t;
         try
         {
             // The sky path reads the whole texture at once, with no 64x64 sample check first.
@@ -391,7 +391,7 @@ internal static class Purple
                 };
                 recoloured.SetPixels32(pixels);
                 recoloured.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-                make = recoloured;
+                result = recoloured;
             }
         }
         catch (Exception ex)
@@ -399,8 +399,8 @@ internal static class Purple
             HatKidSoulboundPlugin.Log.LogWarning($"Couldn't recolour {t.name}: {ex.Message}");
         }
 
-        skyTextures[t] = make;
-        return make;
+        skyTextures[t] = result;
+        return result;
     }
 
     private static Material SkyMaterial(Material m)

@@ -16,8 +16,8 @@ public class PurpleMinion : MonoBehaviour
 
     private void Start()
     {
-        var transform = GetComponent<CharacterBody>()?.modelLocator?.modelTransform;
-        model = transform ? transform.GetComponent<CharacterModel>() : null;
+        var modelTransform = GetComponent<CharacterBody>()?.modelLocator?.modelTransform;
+        model = modelTransform ? modelTransform.GetComponent<CharacterModel>() : null;
     }
 
     private void LateUpdate()

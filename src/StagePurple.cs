@@ -61,7 +61,7 @@ namespace HatKidSoulbound
 		{
 			var go = new GameObject("HatKidSoulboundStagePurple");
 			SceneManager.MoveGameObjectToScene(go, scene);
-			var patch = go.AddComponent<StagePurple>();
+			var stagePurple = go.AddComponent<StagePurple>();
 
 			var sceneRoots = scene.GetRootGameObjects();
 			foreach (var (path, allColours, toTheTop) in Targets)
@@ -86,33 +86,33 @@ namespace HatKidSoulbound
 				// Keeps only matches whose first renderer, or the transform itself, lies in the
 				// pit.
 				if (toTheTop) found = found.Where(AtPit).ToList();
-				foreach (var t in found) patch.roots.Add((t, allColours));
+				foreach (var t in found) stagePurple.roots.Add((t, allColours));
 				if (!found.Any()) HatKidSoulboundPlugin.Log.LogWarning($"Stage purple: no {path}");
 			}
 
 			foreach (string path in SkyTargets)
 			{
 				var found = Find(sceneRoots, path);
-				patch.skyRoots.AddRange(found);
+				stagePurple.skyRoots.AddRange(found);
 				if (found.Count == 0) HatKidSoulboundPlugin.Log.LogWarning($"Stage purple: no {path}");
 			}
 
 			var lightsHolder = sceneRoots.FirstOrDefault(r => r.name == "HOLDER: Lights");
 			if (lightsHolder)
 				foreach (var light in lightsHolder.GetComponentsInChildren<Light>(true))
-					if (Lights.Contains(light.name) && patch.done.Add(light.GetInstanceID())) patch.lights.Add(light);
+					if (Lights.Contains(light.name) && stagePurple.done.Add(light.GetInstanceID())) stagePurple.lights.Add(light);
 
 			// Scan must run before WholeStage. The shared done set lets the first pass claim a
 			// renderer, so holder renderers keep their own treatment and aren't handled again.
-			patch.Scan();
-			patch.PurpleSky();
+			stagePurple.Scan();
+			stagePurple.PurpleSky();
 
 			// The rest of the stage
 			var sw = System.Diagnostics.Stopwatch.StartNew();
-			int rest = patch.WholeStage(sceneRoots, out int lightCount);
+			int rest = stagePurple.WholeStage(sceneRoots, out int lightCount);
 
 			HatKidSoulboundPlugin.Log.LogInfo(
-				$"Stage purple: {patch.roots.Count} holders, {patch.renderers.Count} renderers, {patch.lights.Count} lights; " +
+				$"Stage purple: {stagePurple.roots.Count} holders, {stagePurple.renderers.Count} renderers, {stagePurple.lights.Count} lights; " +
 				$"rest of the stage: {rest} renderers, {lightCount} lights ({sw.ElapsedMilliseconds} ms)");
 		}
 
@@ -199,7 +199,7 @@ namespace HatKidSoulbound
 
 			// And pushed towards purple
 			var face = RenderTexture.GetTemporary(size, size, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-			var tex2 = new Texture2D(size, size, TextureFormat.RGBA32, false);
+			var faceTexture = new Texture2D(size, size, TextureFormat.RGBA32, false);
 			var purpleCubemap = new Cubemap(size, TextureFormat.RGBA32, false)
 			{
 				name = tex.name + "_Purple",
@@ -211,15 +211,15 @@ namespace HatKidSoulbound
 				// copied into a flat one.
 				Graphics.CopyTexture(cubemap, i, 0, face, 0, 0);
 				RenderTexture.active = face;
-				tex2.ReadPixels(new Rect(0, 0, size, size), 0, 0);
-				var pixels = tex2.GetPixels();
+				faceTexture.ReadPixels(new Rect(0, 0, size, size), 0, 0);
+				var pixels = faceTexture.GetPixels();
 				for (int j = 0; j < pixels.Length; j++)
 					pixels[j] = Purple.Force(pixels[j], minPurple: 0f, maxG: .06f);
 				purpleCubemap.SetPixels(pixels, (CubemapFace)i);
 			}
 			RenderTexture.active = saved;
 			RenderTexture.ReleaseTemporary(face);
-			Object.Destroy(tex2);
+			Object.Destroy(faceTexture);
 			cubemap.Release();
 			Object.Destroy(cubemap);
 

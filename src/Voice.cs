@@ -41,9 +41,9 @@ namespace HatKidSoulbound
                 if (playing.Count >= MaxVoices) Stop(playing[0]);
                 ReadFormat(wav, out var fmt, out var dataStart, out var dataLength);
                 // balance, so left and right are independent; mono takes the average of them
-                var left = (Math.Max(-1f, Math.Min(1f, pan)) + 1f) * (float)Math.PI / 4f;
-                var l = Math.Min(1f, (float)Math.Cos(left) * 1.4142135f);
-                var r = Math.Min(1f, (float)Math.Sin(left) * 1.4142135f);
+                var angle = (Math.Max(-1f, Math.Min(1f, pan)) + 1f) * (float)Math.PI / 4f;
+                var l = Math.Min(1f, (float)Math.Cos(angle) * 1.4142135f);
+                var r = Math.Min(1f, (float)Math.Sin(angle) * 1.4142135f);
                 var data = Scaled(wav, dataStart, dataLength, fmt.nChannels, volume * l, volume * r);
 
                 var p = new Playing();
