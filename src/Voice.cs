@@ -8,7 +8,7 @@ using UnityEngine;
 namespace HatKidSoulbound
 {
     /// <summary>
-    /// Plays the hat kid's voice through winmm, straight to the default device.
+    /// Plays the Snatcher's voice lines and the boss-death riff through winmm, straight to the default device.
     /// winmm plays from native code and reports when a line has finished.
     /// </summary>
     internal static class Voice
