@@ -123,11 +123,11 @@ namespace HatKidSoulbound
                 }
             }
 
-            int bosses = 0;
+            int recoloured = 0;
             // Purple.All returns whether anything was recoloured, so the count only includes
             // prefabs that changed.
             foreach (var go in effects)
-                if (Purple.All(go, false)) bosses++;
+                if (Purple.All(go, false)) recoloured++;
 
             // Bodies and projectiles recoloured whole.
             foreach (string key in BossBodies)
@@ -136,7 +136,7 @@ namespace HatKidSoulbound
                 if (!body) continue;
                 held.Add(body);
                 PurpleBody(body);
-                bosses++;
+                recoloured++;
                 // Only projectile bodies join the effects set, so the swap pass below also covers
                 // their shared effects and ghosts.
                 if (body.GetComponent<ProjectileController>()) effects.Add(body);
@@ -210,7 +210,7 @@ namespace HatKidSoulbound
                 if (ghost) Copy(ghost);
             }
 
-            HatKidSoulboundPlugin.Log.LogInfo($"Purple boss effects: {effects.Count} boss prefabs ({bosses} recoloured), {effectSwaps} shared effects copied, {stage} stage effects, {sharedProjectileNames.Count} shared projectiles ({run.ElapsedMilliseconds} ms)");
+            HatKidSoulboundPlugin.Log.LogInfo($"Purple boss effects: {effects.Count} boss prefabs ({recoloured} recoloured), {effectSwaps} shared effects copied, {stage} stage effects, {sharedProjectileNames.Count} shared projectiles ({run.ElapsedMilliseconds} ms)");
         }
 
         // Particles, trails, lines and renderers with an FX shader count as effects.

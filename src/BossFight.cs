@@ -117,17 +117,17 @@ namespace HatKidSoulbound
             string key = body.name.Replace("(Clone)", "");
             // The first title seen per body name is kept as the original, so turning the option
             // off later puts it back.
-            if (!originalTokens.TryGetValue(key, out var baseValue))
+            if (!originalTokens.TryGetValue(key, out var original))
             {
                 // A body whose token is already ours has no original to save, so nothing is stored
                 // and it is left as it is.
                 if (body.baseNameToken == NameToken) return;
-                originalTokens[key] = baseValue = (body.baseNameToken, body.subtitleNameToken);
+                originalTokens[key] = original = (body.baseNameToken, body.subtitleNameToken);
             }
 
             bool replace = HatKidSoulboundPlugin.ReplaceBossTitle;
-            body.baseNameToken = replace ? NameToken : baseValue.Item1;
-            body.subtitleNameToken = replace ? SubtitleToken : baseValue.Item2;
+            body.baseNameToken = replace ? NameToken : original.Item1;
+            body.subtitleNameToken = replace ? SubtitleToken : original.Item2;
         }
 
         public static void Update()

@@ -94,16 +94,16 @@ internal static class Purple
 
     /// <summary>
     /// Moves a colour to the target hue regardless of how coloured it is, raising its
-    /// saturation to at least <paramref name="minPurple"/>. Colours below
-    /// <paramref name="maxG"/> saturation are left alone.
+    /// saturation to at least <paramref name="minSaturation"/>. Colours below
+    /// <paramref name="minSaturationToShift"/> saturation are left alone.
     /// </summary>
-    public static Color Force(Color c, float minPurple, float maxG = 0f)
+    public static Color Force(Color c, float minSaturation, float minSaturationToShift = 0f)
     {
         Color.RGBToHSV(c, out var h, out var s, out var v);
-        if (s < maxG) return c;
+        if (s < minSaturationToShift) return c;
         // With the sky settings, a pale colour at saturation 0.1 becomes target hue at 0.3. A
         // colour at 0.02 is below 0.04 and is returned unchanged.
-        var n = Color.HSVToRGB(TargetHue, Mathf.Max(s, minPurple), v, true);
+        var n = Color.HSVToRGB(TargetHue, Mathf.Max(s, minSaturation), v, true);
         n.a = c.a;
         return n;
     }

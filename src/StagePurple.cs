@@ -34,7 +34,7 @@ namespace HatKidSoulbound
 
 		static readonly string[] GlowingScenery = { "Lava", "Waterfall", "River", "Geyser", "Jumppad", "Jumpad", "Billboard" };
 
-		static readonly (string path, bool allColours, bool toTheTop)[] Targets =
+		static readonly (string path, bool allColours, bool atPit)[] Targets =
 		{
 			("HOLDER: VFX/RUSH_LavaStreamA*", true, true),
 			("HOLDER: MissionObjects", false, false),
@@ -64,7 +64,7 @@ namespace HatKidSoulbound
 			var stagePurple = go.AddComponent<StagePurple>();
 
 			var sceneRoots = scene.GetRootGameObjects();
-			foreach (var (path, allColours, toTheTop) in Targets)
+			foreach (var (path, allColours, atPit) in Targets)
 			{
 				var parts = path.Split('/');
 				var root = sceneRoots.FirstOrDefault(r => r.name == parts[0]);
@@ -85,7 +85,7 @@ namespace HatKidSoulbound
 				}
 				// Keeps only matches whose first renderer, or the transform itself, lies in the
 				// pit.
-				if (toTheTop) found = found.Where(AtPit).ToList();
+				if (atPit) found = found.Where(AtPit).ToList();
 				foreach (var t in found) stagePurple.roots.Add((t, allColours));
 				if (!found.Any()) HatKidSoulboundPlugin.Log.LogWarning($"Stage purple: no {path}");
 			}
@@ -214,7 +214,7 @@ namespace HatKidSoulbound
 				faceTexture.ReadPixels(new Rect(0, 0, size, size), 0, 0);
 				var pixels = faceTexture.GetPixels();
 				for (int j = 0; j < pixels.Length; j++)
-					pixels[j] = Purple.Force(pixels[j], minPurple: 0f, maxG: .06f);
+					pixels[j] = Purple.Force(pixels[j], minSaturation: 0f, minSaturationToShift: .06f);
 				purpleCubemap.SetPixels(pixels, (CubemapFace)i);
 			}
 			RenderTexture.active = saved;
@@ -255,9 +255,9 @@ namespace HatKidSoulbound
 				// its own copy of the profile. Other volumes are never copied.
 				if (!volume.sharedProfile || !volume.sharedProfile.name.StartsWith("ppSceneChamprush")) continue;
 				if (!volume.profile.TryGetSettings<RampFog>(out var ramp)) continue;
-				ramp.fogColorStart.value = Purple.Force(ramp.fogColorStart.value, minPurple: .30f, maxG: 0f);
-				ramp.fogColorMid.value = Purple.Force(ramp.fogColorMid.value, minPurple: .40f, maxG: 0f);
-				ramp.fogColorEnd.value = Purple.Force(ramp.fogColorEnd.value, minPurple: .50f, maxG: 0f);
+				ramp.fogColorStart.value = Purple.Force(ramp.fogColorStart.value, minSaturation: .30f, minSaturationToShift: 0f);
+				ramp.fogColorMid.value = Purple.Force(ramp.fogColorMid.value, minSaturation: .40f, minSaturationToShift: 0f);
+				ramp.fogColorEnd.value = Purple.Force(ramp.fogColorEnd.value, minSaturation: .50f, minSaturationToShift: 0f);
 				fogProfiles++;
 			}
 
@@ -318,7 +318,7 @@ namespace HatKidSoulbound
 						// their colour.
 						if ((Purple.IsGreenFamily(light.color) || geyser) && saturation > .08f)
 						{
-							light.color = Purple.Force(light.color, minPurple: geyser ? .5f : 0f, maxG: 0f);
+							light.color = Purple.Force(light.color, minSaturation: geyser ? .5f : 0f, minSaturationToShift: 0f);
 							lightCount++;
 						}
 					}
@@ -375,7 +375,7 @@ namespace HatKidSoulbound
 					if (PathHas(r.transform, "EnvChamprushPitFogVFX"))
 						foreach (var m in r.materials)
 							if (m.HasProperty("_TintColor"))
-								m.SetColor("_TintColor", Purple.Force(m.GetColor("_TintColor"), minPurple: .45f, maxG: 0f));
+								m.SetColor("_TintColor", Purple.Force(m.GetColor("_TintColor"), minSaturation: .45f, minSaturationToShift: 0f));
 					var ps = r.GetComponent<ParticleSystem>();
 					if (ps) Purple.Particles(ps);
 					renderers.Add(r);
