@@ -76,7 +76,7 @@ internal static class MusicPlayer
             if ((nibble & 1) != 0) delta += step >> 2;
             value = (nibble & 8) != 0 ? value - delta : value + delta;
 
-            value = Math.Max(-32768, Math.Min(32767, value));
+            value = Math.Max(short.MinValue, Math.Min(short.MaxValue, value));
             return (short)value;
         }
     }
@@ -261,8 +261,8 @@ internal static class MusicPlayer
                         }
                         // Clamped because the scaled sample can leave the 16-bit range if Volume
                         // is greater than 1.
-                        l = Math.Max(-32768, Math.Min(32767, l));
-                        r = Math.Max(-32768, Math.Min(32767, r));
+                        l = Math.Max(short.MinValue, Math.Min(short.MaxValue, l));
+                        r = Math.Max(short.MinValue, Math.Min(short.MaxValue, r));
                         pcm[i * 4] = (byte)l; pcm[i * 4 + 1] = (byte)(l >> 8);
                         pcm[i * 4 + 2] = (byte)r; pcm[i * 4 + 3] = (byte)(r >> 8);
                     }
